@@ -20,6 +20,9 @@ namespace FelicaTest
         private MainForm form;                          // メインフォーム
 
         #region felica.dll
+        // 文字列を取得する関数
+        private delegate bool TextFunction(StringBuilder text, int size);
+
         // ポーリング条件
         [StructLayout(LayoutKind.Sequential)]
         private struct structure_polling {
@@ -88,13 +91,7 @@ namespace FelicaTest
         /// </summary>
         public bool GetLibraryVersion()
         {
-            StringBuilder version = new StringBuilder(TextSize);
-            if (get_library_version(version, TextSize) == false) {
-                Util.PrintMessage(true, "ライブラリのバージョン取得に失敗しました");
-                return false;
-            }
-            Util.PrintMessage("Library Version: " + version);
-            return true;
+            return ShowText(get_library_version, "Library Version: ", "ライブラリのバージョン取得に失敗しました");
         }
 
         /// <summary>
@@ -102,13 +99,7 @@ namespace FelicaTest
         /// </summary>
         public bool GetCopyrightInfo()
         {
-            StringBuilder info = new StringBuilder(TextSize);
-            if (get_copyright_info(info, TextSize) == false) {
-                Util.PrintMessage(true, "著作権情報の取得に失敗しました");
-                return false;
-            }
-            Util.PrintMessage(info.ToString());
-            return true;
+            return ShowText(get_copyright_info, "", "著作権情報の取得に失敗しました");
         }
 
         /// <summary>
@@ -128,13 +119,7 @@ namespace FelicaTest
         /// </summary>
         public bool CheckFirmwareVersion()
         {
-            StringBuilder version = new StringBuilder(TextSize);
-            if (get_firmware_version(version, TextSize) == false) {
-                Util.PrintMessage(true, "ファームウェアのバージョン取得に失敗しました");
-                return false;
-            }
-            Util.PrintMessage("Firmware Version: " + version);
-            return true;
+            return ShowText(get_firmware_version, "Firmware Version: ", "ファームウェアのバージョン取得に失敗しました");
         }
 
         /// <summary>
@@ -184,6 +169,23 @@ namespace FelicaTest
             }
             form.SetStatusBar("IDm: " + id.ToString("X16"));
             return id;
+        }
+
+        /// <summary>
+        /// ライブラリから文字列を取得して表示する
+        /// </summary>
+        /// <param name="function">文字列を取得する関数</param>
+        /// <param name="label">表示時に前に付ける文字列</param>
+        /// <param name="error">失敗時のメッセージ</param>
+        private bool ShowText(TextFunction function, string label, string error)
+        {
+            StringBuilder text = new StringBuilder(TextSize);
+            if (function(text, TextSize) == false) {
+                Util.PrintMessage(true, error);
+                return false;
+            }
+            Util.PrintMessage(label + text);
+            return true;
         }
     }
 }
