@@ -31,7 +31,7 @@ typedef struct {
 } structure_card_information;
 
 static int initialized = 0;     /* ライブラリ初期化済み */
-static int opened = 0;          /* リーダ/ライターオープン済み */
+static int opened = 0;          /* リーダ/ライターオープン済み (初期化済みでのみ立つ) */
 
 /* 文字列をバッファに写す */
 static int copy_text(char *buffer, int size, const char *text)
@@ -90,7 +90,7 @@ int close_reader_writer(void)
 
 int get_firmware_version(char *version, int size)
 {
-    return initialized && opened && copy_text(version, size, "stub firmware 1.0");
+    return opened && copy_text(version, size, "stub firmware 1.0");
 }
 
 int polling_and_get_card_information(structure_polling *polling, unsigned char *number_of_cards,
@@ -101,7 +101,7 @@ int polling_and_get_card_information(structure_polling *polling, unsigned char *
     FILE *fp;
     int i;
 
-    if (!initialized || !opened || path == NULL || polling == NULL || polling->system_code == NULL
+    if (!opened || path == NULL || polling == NULL || polling->system_code == NULL
         || number_of_cards == NULL || card_information == NULL || card_information->card_idm == NULL) {
         return 0;
     }
