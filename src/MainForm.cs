@@ -154,12 +154,14 @@ namespace FelicaTest
 
         /// <summary>
         /// 連続読取スレッド停止
+        /// リーダ/ライターの呼び出し中なら、終わるまで待つ
         /// 停止後は、null設定して次回は開始されるようにする
         /// </summary>
         private void StopThread()
         {
             if (rxThread != null) {
                 rxThread.Abort();
+                rxThread.Join();
                 // Clearing the reference lets StartThread create a fresh thread next time.
                 rxThread = null;
             }
