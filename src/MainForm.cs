@@ -954,9 +954,9 @@ namespace FelicaTest
                 writer = new StreamWriter(settingFileName, false);
                 // This header starts with '#', so LoadSettings skips it.
                 writer.WriteLine("#Setting: IntervalTime, MessageEnabled, IdFileName, SaveEnabled, LockEnabled");
-                // The field order must match the indexes read in LoadSettings (0 interval, 1
-                // message, 2 file name, 3 save, 4 lock). Booleans are written as True/False, which
-                // bool.Parse reads back.
+                // The field order must match what LoadSettings reads (0 interval, 1 message, then
+                // the file name, which may hold commas, and the last two save, lock). Booleans are
+                // written as True/False, which bool.Parse reads back.
                 writer.WriteLine(String.Format("{0},{1},{2},{3},{4}", rxIntervalTime, messageEnabled, idFileName, saveEnabled, lockEnabled));
 
             } catch (IOException ex) {
@@ -1007,9 +1007,10 @@ namespace FelicaTest
                     }
                     rxIntervalTime  = int.Parse(items[0]);
                     messageEnabled = bool.Parse(items[1]);
-                    idFileName = items[2];
-                    saveEnabled = bool.Parse(items[3]);
-                    lockEnabled = bool.Parse(items[4]);
+                    // ファイル名のカンマで項目が増えても、保存とロックは最後の二つ
+                    idFileName = String.Join(",", items, 2, items.Length - 4);
+                    saveEnabled = bool.Parse(items[items.Length - 2]);
+                    lockEnabled = bool.Parse(items[items.Length - 1]);
                     break;
                 }
             } catch (IOException ex) {

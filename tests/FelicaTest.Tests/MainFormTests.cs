@@ -97,7 +97,8 @@ namespace FelicaTest.Tests
         [Fact]
         public void StartLoadsSettingTxtIntoControls()
         {
-            string idFile = Path.Combine(dir, "id.txt");
+            // ファイル名にカンマがあっても項目はずれない
+            string idFile = Path.Combine(dir, "a,b", "id.txt");
             Start("1500,False," + idFile + ",False,False");
 
             Assert.Equal(1500, Find<NumericUpDown>("numericUpDownInterval").Value);
