@@ -243,8 +243,8 @@ namespace FelicaTest
 
             try {
                 string dir = Path.GetDirectoryName(idFileName);
-                // フォルダがなければ作成
-                if (Directory.Exists(dir) == false) {
+                // フォルダがなければ作成 (ファイル名だけならカレントフォルダに保存する)
+                if (dir != "" && Directory.Exists(dir) == false) {
                     // A missing folder is created, so a path typed in by hand can point to a new
                     // directory.
                     Directory.CreateDirectory(dir);
@@ -267,6 +267,12 @@ namespace FelicaTest
                 writer.Write(String.Format("{0}", id));
 
             } catch (IOException ex) {
+                Util.PrintMessage(ex.ToString());
+
+            // 書き込めないフォルダ、空のファイル名でも連続読取は続ける
+            } catch (UnauthorizedAccessException ex) {
+                Util.PrintMessage(ex.ToString());
+            } catch (ArgumentException ex) {
                 Util.PrintMessage(ex.ToString());
 
             } finally {
@@ -869,8 +875,10 @@ namespace FelicaTest
         {
             // ダイアログを開いて、ファイル名を保存し、テキストボックスの表示を設定する
             SaveFileDialog dlg = new SaveFileDialog();
-            // The dialog opens in the folder of the current ID file.
-            dlg.InitialDirectory = Path.GetDirectoryName(idFileName);
+            // The dialog opens in the folder of the current ID file, when a name is set.
+            if (idFileName.Trim() != "") {
+                dlg.InitialDirectory = Path.GetDirectoryName(idFileName);
+            }
             if (dlg.ShowDialog(this) == DialogResult.OK) {
                 // Only a confirmed dialog changes the file name. Cancel keeps the old one.
                 idFileName = dlg.FileName;
@@ -960,6 +968,10 @@ namespace FelicaTest
                 writer.WriteLine(String.Format("{0},{1},{2},{3},{4}", rxIntervalTime, messageEnabled, idFileName, saveEnabled, lockEnabled));
 
             } catch (IOException ex) {
+                Util.PrintMessage(ex.ToString());
+
+            // 書き込めないフォルダでも、終了処理は続ける
+            } catch (UnauthorizedAccessException ex) {
                 Util.PrintMessage(ex.ToString());
 
             } finally {

@@ -128,6 +128,20 @@ namespace FelicaTest.Tests
             Start(null);
             Assert.Equal(2000, Find<NumericUpDown>("numericUpDownInterval").Value);
             Assert.False(Find<CheckBox>("checkBoxLock").Checked);
+
+            // 設定ファイルが書き込めなくても、連続読取を止めて閉じる
+            form.Close();
+            File.Delete(settingFile);
+            Directory.CreateDirectory(settingFile);
+            try {
+                Start(null);
+                Click("buttonOpen");
+                Click("buttonReadStart");
+                form.Close();
+                Assert.True(form.IsDisposed);
+            } finally {
+                Directory.Delete(settingFile);
+            }
         }
 
         [Fact]
@@ -205,6 +219,56 @@ namespace FelicaTest.Tests
 
             Click("buttonReadStop");
             Assert.Equal("01110", Buttons());
+        }
+
+        [Fact]
+        public void ContinuousReadGoesOnWhenTheIdFileCannotBeWritten()
+        {
+            string a = Convert.ToInt64(CardA, 16).ToString();
+            Card(CardA);
+            // ファイル名だけならカレントフォルダに保存する
+            string current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try {
+                Start("500,True,id.txt,True,True");
+                Click("buttonOpen");
+                Click("buttonReadStart");
+                WaitFor(() => ReadFile(Path.Combine(dir, "id.txt")) == a, "bare file name");
+                form.Close();
+            } finally {
+                Environment.CurrentDirectory = current;
+            }
+
+            // 空のファイル名、書き込めない場所(フォルダ)でもIDは表示し続ける
+            foreach (string idFile in new[] { "", dir }) {
+                Start("500,True," + idFile + ",True,True");
+                Click("buttonOpen");
+                Click("buttonReadStart");
+                WaitFor(() => Find<TextBox>("textBoxId").Text == a, "id file " + idFile);
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void SaveDialogOpensWithAnEmptyFileName()
+        {
+            Start("500,True,,True,True");
+            // 開いたダイアログを取り消す
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+            timer.Interval = 200;
+            timer.Tick += (sender, e) => {
+                foreach (Form f in Application.OpenForms) {
+                    if (f != form) {
+                        timer.Stop();
+                        f.Close();
+                        break;
+                    }
+                }
+            };
+            timer.Start();
+            Click("buttonSaveDialog");
+            timer.Dispose();
+            Assert.Equal("", Find<TextBox>("textBoxSave").Text);
         }
 
         [Fact]
